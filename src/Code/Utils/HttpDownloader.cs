@@ -3,6 +3,18 @@ using System.Net.Http.Headers;
 
 namespace Launcher.Code.Utils
 {
+    /// <summary>
+    /// 下载结果类型
+    /// </summary>
+    public enum DownloadResultType
+    {
+        Completed,
+        Canceled,
+        Timeout,
+        VerifyFailed,
+        Exception
+    }
+
     public struct DownloadResult
     {
         public DownloadResultType type;

@@ -77,7 +77,7 @@ namespace Launcher.Code.Utils
         /// </summary>
         /// <param name="url">请求链接</param>
         /// <returns>请求结果</returns>
-        public async Task<string> GetAsync(string url, CancellationTokenSource cts)
+        public async Task<string> GetAsync(string url, CancellationTokenSource cts = null)
         {
             if (string.IsNullOrEmpty(url))
                 throw new ArgumentNullException(nameof(url));

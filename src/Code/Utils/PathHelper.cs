@@ -1,11 +1,23 @@
 namespace Launcher.Code.Utils
 {
+    /// <summary>
+    /// 路径类型
+    /// </summary>
+    public enum PathType
+    {
+        FilePath,
+        FolderPath,
+        NotFound,
+        AccessErrot,
+        Error
+    }
+
     public static class PathHelper
     {
         /// <summary>
         /// 确保文件夹路径或文件路径存在
         /// </summary>
-        public static void CheckAndCompletePath(string path, bool isFile)
+        public static void CheckAndCompletePath(string path, bool isFile = false)
         {
             if (string.IsNullOrEmpty(path))
                 return;

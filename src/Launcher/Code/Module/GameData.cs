@@ -22,6 +22,6 @@ public static class GameData
     /// <returns></returns>
     public static GameModel GetGame(int id)
     {
-        return Games.First(o => o.Id == id);
+        return Games.FirstOrDefault(o => o.Id == id);
     }
 }//Class_end

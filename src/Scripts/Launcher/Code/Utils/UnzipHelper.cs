@@ -21,11 +21,11 @@ public static class UnzipHelper
     /// <returns></returns>
     public static async Task UnzipAsync(string zipFilePath, string outDir, int fileCount, CancellationTokenSource cts, Action<long, long> onProgress = null)
     {
-        if (PathHelper.GetPathType(zipFilePath) != PathType.File)
+        if (PathHelper.GetPathType(zipFilePath) != PathType.FilePath)
         {
             throw new ArgumentException(nameof(zipFilePath));
         }
-        if (PathHelper.GetPathType(outDir) != PathType.Directory)
+        if (PathHelper.GetPathType(outDir) != PathType.FolderPath)
         {
             throw new ArgumentException(nameof(outDir));
         }
