@@ -108,8 +108,8 @@ namespace Launcher.Code.Utils
                 {
                     //下载文件到临时文件
                     await Download(cts);
-                    //校验临时文件
-                    if (Verify())
+                    //校验临时文件（取消时保留临时文件，以便断点续传）
+                    if (m_DownloadResult.type != DownloadResultType.Canceled && Verify())
                         DownloadComplete();
                 }
                 try

@@ -33,6 +33,7 @@ namespace Launcher.Code.ViewModel
 
             m_Window = window;
             m_Window.NavgationAction = new Action<int>(this.OnNavgation);
+            m_Window.PauseAction = new Action(this.OnPause);
 
             this.Games = GameData.Games;
             foreach (GameModel game in this.Games)
@@ -222,6 +223,22 @@ namespace Launcher.Code.ViewModel
             else
             {
                 this.StartGameButtonDelayShow();
+            }
+        }
+
+        /// <summary>
+        /// 暂停当前游戏正在进行的更新，或继续已暂停的更新
+        /// </summary>
+        private void OnPause()
+        {
+            Updater updater = UpdateManager.GetUpdater(this.CurrentGame.Id);
+            if (updater != null && updater.IsPause)
+            {
+                UpdateManager.StartUpdater(this.CurrentGame);
+            }
+            else
+            {
+                UpdateManager.PauseUpdater(this.CurrentGame.Id);
             }
         }
 
