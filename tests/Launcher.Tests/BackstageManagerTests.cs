@@ -35,4 +35,13 @@ public class BackstageManagerTests
         Assert.Equal(LanguageManager.Get("gameNotFound"), await BackstageManager.GetVersion(2));
         GameData.Games.Clear();
     }
+
+    [Fact]
+    public async Task HttpRequester_PostWithNoRetriesStillSendsOnce()
+    {
+        // 替身服务器的 launcher/init 只接受 GET，所以 POST 得到 405
+        using HttpRequester requester = new HttpRequester(0);
+
+        await Assert.ThrowsAsync<HttpRequestException>(() => requester.PostAsync(TestServer.Url + "launcher/init", "{}", null));
+    }
 }

@@ -49,6 +49,40 @@ public class DownloadAndUnzipTests
     }
 
     [Fact]
+    public async Task HttpDownloader_RetriesAConnectionCutMidway_AndResumes()
+    {
+        string local = Path.Combine(AppContext.BaseDirectory, FULL_PACKAGE);
+        byte[] bytes = File.ReadAllBytes(local);
+        string url = await FlakyCdn.Start(bytes, null, "cut");
+        string savePath = Path.Combine(NewDir(), "package.zip");
+
+        DownloadResult result = await Download(url, savePath, MD5Helper.GetFileMD5(local));
+
+        Assert.Equal(DownloadResultType.Completed, result.type);
+        Assert.Equal(bytes, File.ReadAllBytes(savePath));
+    }
+
+    [Fact]
+    public async Task HttpDownloader_RetriesAfterTheServerCheckOrTheDownloadTimesOut()
+    {
+        byte[] bytes = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, FULL_PACKAGE));
+        string url = await FlakyCdn.Start(bytes, "stall", null, "stall");
+        string savePath = Path.Combine(NewDir(), "package.zip");
+
+        using HttpDownloader downloader = new HttpDownloader(url, savePath, null, timeout: 1);
+        DownloadResult result = await downloader.DownloadAsync(new CancellationTokenSource());
+
+        Assert.Equal(DownloadResultType.Completed, result.type);
+        Assert.Equal(bytes, File.ReadAllBytes(savePath));
+    }
+
+    [Fact]
+    public void MD5Helper_StrongHashIsPlainHex()
+    {
+        Assert.Matches("^[0-9A-F]{32}$", MD5Helper.GetStrongMD5Hash("1"));
+    }
+
+    [Fact]
     public async Task UnzipHelper_RefusesAnEntryThatClimbsOutOfTheFolder()
     {
         string dir = NewDir();

@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 namespace Launcher.Tests;
 /// <summary>
 /// 测试辅助：像 WPF 的界面线程那样，在同一个线程上依次执行投递来的回调。
-/// 启动器在界面线程开始更新，await 之后回到界面线程；FileHelper 的读写锁要求 await 前后在同一线程，
+/// 启动器在界面线程开始更新，await 之后回到界面线程，UpdateManager 也只在界面线程使用，
 /// 所以测试也在这样的线程上开始更新器
 /// </summary>
 public sealed class UiThread : SynchronizationContext

@@ -1,5 +1,6 @@
 using Launcher.Code.Manager;
 using Launcher.Code.Module;
+using Launcher.Code.Utils;
 using Launcher.Code.ViewModel;
 using Xunit;
 
@@ -126,5 +127,18 @@ public class UpdaterTests
             await UiThread.Ins.Invoke(() => UpdateManager.CancelUpdater(first.Id));
         }
         Assert.Null(await UiThread.Ins.Invoke(() => UpdateManager.GetUpdater(second.Id)));
+    }
+
+    [Fact]
+    public async Task VersionFile_IsWrittenAndReadOffTheUiThread()
+    {
+        string dir = TestServer.NewGame(17, "StarVoyage", null, "1.0.1").GamePersistentDataDir;
+
+        // 在没有同步上下文的专用线程上开始，await 之后在线程池的其它线程上继续
+        await Task.Factory.StartNew(async () =>
+        {
+            Assert.True(await VersionHelper.WriteLocalVersionAsync("1.0.1", dir));
+            Assert.Equal("1.0.1", await VersionHelper.ReadLocalVersionAsync(dir));
+        }, TaskCreationOptions.LongRunning).Unwrap();
     }
 }

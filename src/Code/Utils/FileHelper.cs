@@ -6,9 +6,9 @@ namespace Launcher.Code.Utils
     public static class FileHelper
     {
         /// <summary>
-        /// 读写锁
+        /// 文件锁（不限定线程，异步读写在await之后可以在其它线程释放）
         /// </summary>
-        private static readonly ReaderWriterLockSlim m_FileLock = new ReaderWriterLockSlim();
+        private static readonly SemaphoreSlim m_FileLock = new SemaphoreSlim(1, 1);
 
         /// <summary>
         /// 读取文件字节串(同步)
@@ -23,12 +23,12 @@ namespace Launcher.Code.Utils
             byte[] bytes = null;
             try
             {
-                m_FileLock.EnterReadLock();
+                m_FileLock.Wait();
                 bytes = File.ReadAllBytes(path);
             }
             finally
             {
-                m_FileLock.ExitReadLock();
+                m_FileLock.Release();
             }
             return bytes;
         }
@@ -46,12 +46,12 @@ namespace Launcher.Code.Utils
             string _content = null;
             try
             {
-                m_FileLock.EnterReadLock();
+                m_FileLock.Wait();
                 _content = File.ReadAllText(path);
             }
             finally
             {
-                m_FileLock.ExitReadLock();
+                m_FileLock.Release();
             }
             return _content;
         }
@@ -70,12 +70,12 @@ namespace Launcher.Code.Utils
             PathHelper.CheckAndCompletePath(path, true);
             try
             {
-                m_FileLock.EnterWriteLock();
+                m_FileLock.Wait();
                 File.WriteAllBytes(path, bytes);
             }
             finally
             {
-                m_FileLock.ExitWriteLock();
+                m_FileLock.Release();
             }
             return true;
         }
@@ -92,12 +92,12 @@ namespace Launcher.Code.Utils
             PathHelper.CheckAndCompletePath(path, true);
             try
             {
-                m_FileLock.EnterWriteLock();
+                m_FileLock.Wait();
                 File.WriteAllText(path, content);
             }
             finally
             {
-                m_FileLock.ExitWriteLock();
+                m_FileLock.Release();
             }
             return true;
         }
@@ -121,12 +121,12 @@ namespace Launcher.Code.Utils
             byte[] bytes = null;
             try
             {
-                m_FileLock.EnterReadLock();
-                bytes = await File.ReadAllBytesAsync(path, cts.Token);
+                await m_FileLock.WaitAsync();
+                bytes = await File.ReadAllBytesAsync(path, cts.Token).ConfigureAwait(false);
             }
             finally
             {
-                m_FileLock.ExitReadLock();
+                m_FileLock.Release();
                 if (_createCts)
                     CancellationTokenSourcePool.ReturnCts(cts);
             }
@@ -152,12 +152,12 @@ namespace Launcher.Code.Utils
             string _content = null;
             try
             {
-                m_FileLock.EnterReadLock();
-                _content = await File.ReadAllTextAsync(path, cts.Token);
+                await m_FileLock.WaitAsync();
+                _content = await File.ReadAllTextAsync(path, cts.Token).ConfigureAwait(false);
             }
             finally
             {
-                m_FileLock.ExitReadLock();
+                m_FileLock.Release();
                 if (_createCts)
                     CancellationTokenSourcePool.ReturnCts(cts);
             }
@@ -184,12 +184,12 @@ namespace Launcher.Code.Utils
             }
             try
             {
-                m_FileLock.EnterWriteLock();
-                await File.WriteAllBytesAsync(path, bytes, cts.Token);
+                await m_FileLock.WaitAsync();
+                await File.WriteAllBytesAsync(path, bytes, cts.Token).ConfigureAwait(false);
             }
             finally
             {
-                m_FileLock.ExitWriteLock();
+                m_FileLock.Release();
                 if (_createCts)
                     CancellationTokenSourcePool.ReturnCts(cts);
             }
@@ -214,12 +214,12 @@ namespace Launcher.Code.Utils
             }
             try
             {
-                m_FileLock.EnterWriteLock();
-                await File.WriteAllTextAsync(path, content);
+                await m_FileLock.WaitAsync();
+                await File.WriteAllTextAsync(path, content).ConfigureAwait(false);
             }
             finally
             {
-                m_FileLock.ExitWriteLock();
+                m_FileLock.Release();
                 if (_createCts)
                     CancellationTokenSourcePool.ReturnCts(cts);
             }

@@ -108,8 +108,8 @@ namespace Launcher.Code.Utils
                 {
                     //下载文件到临时文件
                     await Download(cts);
-                    //校验临时文件（取消时保留临时文件，以便断点续传）
-                    if (m_DownloadResult.type != DownloadResultType.Canceled && Verify())
+                    //校验临时文件（下载失败或取消时不校验，保留临时文件，以便重试时断点续传）
+                    if (m_DownloadResult.type == DownloadResultType.Completed && Verify())
                         DownloadComplete();
                 }
                 try
@@ -119,8 +119,9 @@ namespace Launcher.Code.Utils
                     {
                         if (m_RetryCount >= m_RetryMaxCount)
                             break;
-                        await Task.Delay((int)Math.Pow(2, m_RetryCount), cts.Token);
+                        await Task.Delay((int)Math.Pow(2, m_RetryCount) * 1000, cts.Token);
                         retryCount++;
+                        m_RetryCount++;
                         continue;
                     }
                 }
@@ -229,12 +230,12 @@ namespace Launcher.Code.Utils
                     }
                 }
             }
-            catch (OperationCanceledException cancelException)
+            catch (OperationCanceledException cancelException) when (cts.IsCancellationRequested)
             {
                 m_DownloadResult = new DownloadResult(DownloadResultType.Canceled, ExceptionUtil.GetExceptionMessageWithStackTrace(cancelException));
                 return false;
             }
-            catch (TimeoutException timeoutException)
+            catch (Exception timeoutException) when (timeoutException is TimeoutException or OperationCanceledException)
             {
                 m_DownloadResult = new DownloadResult(DownloadResultType.Timeout, ExceptionUtil.GetExceptionMessageWithStackTrace(timeoutException));
                 return false;
@@ -252,6 +253,7 @@ namespace Launcher.Code.Utils
         /// </summary>
         private async Task Download(CancellationTokenSource cts)
         {
+            m_DownloadResult = new DownloadResult(DownloadResultType.Completed);
             try
             {
                 using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, m_Url))
@@ -278,11 +280,11 @@ namespace Launcher.Code.Utils
                     }
                 }
             }
-            catch (OperationCanceledException cancelException)
+            catch (OperationCanceledException cancelException) when (cts.IsCancellationRequested)
             {
                 m_DownloadResult = new DownloadResult(DownloadResultType.Canceled, ExceptionUtil.GetExceptionMessageWithStackTrace(cancelException));
             }
-            catch (TimeoutException timeoutException)
+            catch (Exception timeoutException) when (timeoutException is TimeoutException or OperationCanceledException)
             {
                 m_DownloadResult = new DownloadResult(DownloadResultType.Timeout, ExceptionUtil.GetExceptionMessageWithStackTrace(timeoutException));
             }

@@ -103,7 +103,7 @@ namespace Launcher.Code.Utils
                         break; // 成功时跳出循环
                     }
                 }
-                catch (OperationCanceledException cancelException)
+                catch (OperationCanceledException cancelException) when (cts.IsCancellationRequested)
                 {
                     _exception = cancelException;
                     break; // 取消时立即退出循环
@@ -157,8 +157,9 @@ namespace Launcher.Code.Utils
             string _result = string.Empty;
             Exception? _exception = null;
             int _retryCount = 0;
-            while (_retryCount < m_RetryMaxCount)
+            while (_retryCount <= m_RetryMaxCount)
             {
+                _exception = null;
                 try
                 {
                     cts.Token.ThrowIfCancellationRequested();
@@ -167,10 +168,10 @@ namespace Launcher.Code.Utils
                     {
                         response.EnsureSuccessStatusCode();
                         _result = await response.Content.ReadAsStringAsync(cts.Token);
-                        return _result;
+                        break; // 成功时跳出循环
                     }
                 }
-                catch (OperationCanceledException cancelException)
+                catch (OperationCanceledException cancelException) when (cts.IsCancellationRequested)
                 {
                     _exception = cancelException;
                     break; // 取消时立即退出循环

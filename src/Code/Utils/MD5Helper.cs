@@ -19,9 +19,9 @@ namespace Launcher.Code.Utils
         /// <param name="key">秘钥</param>
         public static string GetStrongMD5Hash(string input, string key = "YOUR_MD5_KEY")
         {
-            string _combinedString = BitConverter.ToString(MD5.HashData(Encoding.Default.GetBytes(input))).Replace("_", "")
-                              + BitConverter.ToString(MD5.HashData(Encoding.Default.GetBytes(key))).Replace("_", "");
-            return BitConverter.ToString(MD5.HashData(Encoding.Default.GetBytes(_combinedString))).Replace("_", "");
+            string _combinedString = BitConverter.ToString(MD5.HashData(Encoding.Default.GetBytes(input))).Replace("-", "")
+                              + BitConverter.ToString(MD5.HashData(Encoding.Default.GetBytes(key))).Replace("-", "");
+            return BitConverter.ToString(MD5.HashData(Encoding.Default.GetBytes(_combinedString))).Replace("-", "");
         }
 
         /// <summary>
@@ -60,7 +60,7 @@ namespace Launcher.Code.Utils
         {
             string _md51 = GetFileMD5(filePath1);
             string _md52 = GetFileMD5(filePath2);
-            return _md51 == _md52;
+            return _md51 != null && _md51 == _md52;
         }
 
         /// <summary>
@@ -72,11 +72,11 @@ namespace Launcher.Code.Utils
         {
             if (!File.Exists(path))
                 return null;
-            string _md5Str = string.Empty;
+            string _md5Str = null;
             StringBuilder _sb = new StringBuilder();
             try
             {
-                using (FileStream _fileStream = new FileStream(path, FileMode.Open))
+                using (FileStream _fileStream = new FileStream(path, FileMode.Open, FileAccess.Read))
                 {
                     byte[] _retval = MD5.HashData(_fileStream);
                     for (int i = 0; i < _retval.Length; i++)
