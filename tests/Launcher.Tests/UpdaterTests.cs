@@ -120,6 +120,9 @@ public class UpdaterTests
             Assert.Equal(2, await Start(first));
             AppSetting.MeanWhileUpdate = 1;
             Assert.Equal(1, await Start(second));
+            // 达到上限时，已暂停的更新仍然可以继续
+            Assert.True(await UiThread.Ins.Invoke(() => UpdateManager.PauseUpdater(first.Id)));
+            Assert.Equal(0, await Start(first));
         }
         finally
         {
@@ -140,5 +143,12 @@ public class UpdaterTests
             Assert.True(await VersionHelper.WriteLocalVersionAsync("1.0.1", dir));
             Assert.Equal("1.0.1", await VersionHelper.ReadLocalVersionAsync(dir));
         }, TaskCreationOptions.LongRunning).Unwrap();
+    }
+
+    [Fact]
+    public void VersionCanUpdate_ComparesVersionsWithFewerParts()
+    {
+        Assert.True(VersionHelper.VersionCanUpdate("1.1", "1.0.5"));
+        Assert.False(VersionHelper.VersionCanUpdate("1", "1.0.0"));
     }
 }

@@ -25,7 +25,7 @@ public static class UpdateManager
         //1 - 启动失败，同时进行的更新达到上限
         //2 - 启动失败，未知原因（检查是不是已经进入更新状态）
 
-        if (m_UpdaterDict.Count >= AppSetting.MeanWhileUpdate)
+        if (m_UpdaterDict.Count >= AppSetting.MeanWhileUpdate && !m_UpdaterDict.ContainsKey(game.Id))
         {
             return 1;
         }

@@ -13,7 +13,11 @@ namespace Launcher.Code.Utils
     {
         public static void ClearAllCts()
         {
-            CancellationTokenSource[] ctsEnumerable = m_CtsSet.ToArray();
+            CancellationTokenSource[] ctsEnumerable;
+            lock (m_CtsSet)
+            {
+                ctsEnumerable = m_CtsSet.ToArray();
+            }
             for (int i = ctsEnumerable.Length - 1; i >= 0; i--)
             {
                 if (!ctsEnumerable[i].IsCancellationRequested)

@@ -52,8 +52,7 @@ namespace Launcher.Code.Utils
             {
                 while (_queue.Count > 0)
                 {
-                    if (cts.Token.IsCancellationRequested)
-                        break;
+                    cts.Token.ThrowIfCancellationRequested();
                                 
                     var (currentSource, currentDest) = _queue.Dequeue();
                     PathHelper.CheckAndCompletePath(currentDest, false);

@@ -13,7 +13,7 @@ namespace Launcher.Code.Utils
                 return "exception is null";
             }
 
-            m_Builder.Clear();
+            (m_Builder ??= new StringBuilder()).Clear();
             m_SafeCount = 0;
             
             while (e != null && m_SafeCount <= 10)
@@ -33,7 +33,7 @@ namespace Launcher.Code.Utils
                 return "exception is null";
             }
 
-            m_Builder.Clear();
+            (m_Builder ??= new StringBuilder()).Clear();
             m_SafeCount = 0;
             
             while (e != null && m_SafeCount <= 10)
@@ -47,7 +47,10 @@ namespace Launcher.Code.Utils
             return m_Builder.ToString();
         }
 
-        private static readonly StringBuilder m_Builder = new StringBuilder();
-        private static int m_SafeCount = 0;
+        //每个线程各用一个，避免同时格式化时互相覆盖
+        [ThreadStatic]
+        private static StringBuilder m_Builder;
+        [ThreadStatic]
+        private static int m_SafeCount;
     }
 }

@@ -49,7 +49,7 @@ namespace Launcher.Code.ViewModel
                 if (File.Exists(path))
                 {
                     byte[] bytes = FileHelper.ReadBytes(path);
-                    selectGameId = int.Parse(Encoding.UTF8.GetString(bytes));
+                    int.TryParse(Encoding.UTF8.GetString(bytes), out selectGameId);
                 }
 
                 if (selectGameId <= 0)
@@ -57,7 +57,7 @@ namespace Launcher.Code.ViewModel
                     selectGameId = this.Games.First().Id;
                 }
 
-                this.OnSelectGame(GameData.GetGame(selectGameId));
+                this.OnSelectGame(GameData.GetGame(selectGameId) ?? this.Games.First());
             }
         }
 
@@ -149,6 +149,7 @@ namespace Launcher.Code.ViewModel
                 else
                 {
                     this.StartGameButtonSetGray(m_CurrentGame.Id, false);
+                    m_Window.StartGameAction = this.StartGame;
                 }
             }
             else
@@ -322,6 +323,9 @@ namespace Launcher.Code.ViewModel
                 CancellationTokenSource cts = CancellationTokenSourcePool.TakeCts();
                 await ImageUtil.DownloadImageAsync(game.BgUrl, game.BgPath, cts);
                 CancellationTokenSourcePool.ReturnCts(cts);
+                //下载期间选择了其它游戏，不再显示这个游戏
+                if (this.CurrentGame != game)
+                    return;
             }
 
             m_Window.GameBgImage.Source = ImageUtil.LoadImage(game.BgPath, Path.Combine(AppPath.AppResourcesDir, "Image/bg_default_game.png"));

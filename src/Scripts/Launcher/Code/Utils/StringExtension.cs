@@ -67,6 +67,7 @@ public static class StringExtension
         using var writer = new StreamWriter(stream, encoding);
         writer.Write(text);
         writer.Flush();
-        return stream.ToArray();
+        //去掉StreamWriter写在开头的编码前导符（BOM），与GetBytes的结果一致
+        return stream.ToArray()[encoding.GetPreamble().Length..];
     }
 }//Class_end

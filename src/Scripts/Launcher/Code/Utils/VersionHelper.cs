@@ -90,7 +90,10 @@ public static class VersionHelper
         {
             throw new Exception("版本号格式错误，版本号=" + version);
         }
-        return Array.ConvertAll(arr, s => int.Parse(s));
+        int[] codes = Array.ConvertAll(arr, s => int.Parse(s));
+        //不足三段的版本号补0，例如1.2即1.2.0
+        Array.Resize(ref codes, 3);
+        return codes;
     }
 
     /// <summary>
