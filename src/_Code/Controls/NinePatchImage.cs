@@ -53,8 +53,8 @@ namespace Launcher.Controls
 
             DpiScale dpi = VisualTreeHelper.GetDpi(this);
             Size renderSize = new Size(
-                Math.Max(0, ActualWidth * dpi.DpiScaleX),
-                Math.Max(0, ActualHeight * dpi.DpiScaleY));
+                Math.Max(0, ActualWidth),
+                Math.Max(0, ActualHeight));
 
             if (renderSize.Width <= 0 || renderSize.Height <= 0)
             {
@@ -108,10 +108,10 @@ namespace Launcher.Controls
                 source = new FormatConvertedBitmap(source, PixelFormats.Pbgra32, null, 0);
             }
 
-            double leftBorder = BorderThickness.Left * dpi.DpiScaleX;
-            double topBorder = BorderThickness.Top * dpi.DpiScaleY;
-            double rightBorder = BorderThickness.Right * dpi.DpiScaleX;
-            double bottomBorder = BorderThickness.Bottom * dpi.DpiScaleY;
+            double leftBorder = BorderThickness.Left;
+            double topBorder = BorderThickness.Top;
+            double rightBorder = BorderThickness.Right;
+            double bottomBorder = BorderThickness.Bottom;
 
             double imageWidth = source.PixelWidth;
             double imageHeight = source.PixelHeight;
