@@ -13,9 +13,9 @@ public class DownloadAndUnzipTests
         return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "LauncherTests", Guid.NewGuid().ToString("N"))).FullName;
     }
 
-    private static async Task<DownloadResult> Download(string url, string savePath, string md5)
+    private static async Task<DownloadResult> Download(string url, string savePath, string md5, int timeout = 10)
     {
-        using HttpDownloader downloader = new HttpDownloader(url, savePath, md5);
+        using HttpDownloader downloader = new HttpDownloader(url, savePath, md5, timeout: timeout);
         using CancellationTokenSource cts = new CancellationTokenSource();
         return await downloader.DownloadAsync(cts);
     }
@@ -69,8 +69,7 @@ public class DownloadAndUnzipTests
         string url = await FlakyCdn.Start(bytes, "stall", null, "stall");
         string savePath = Path.Combine(NewDir(), "package.zip");
 
-        using HttpDownloader downloader = new HttpDownloader(url, savePath, null, timeout: 1);
-        DownloadResult result = await downloader.DownloadAsync(new CancellationTokenSource());
+        DownloadResult result = await Download(url, savePath, null, 1);
 
         Assert.Equal(DownloadResultType.Completed, result.type);
         Assert.Equal(bytes, File.ReadAllBytes(savePath));
