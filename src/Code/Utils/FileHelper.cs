@@ -215,7 +215,7 @@ namespace Launcher.Code.Utils
             try
             {
                 await m_FileLock.WaitAsync();
-                await File.WriteAllTextAsync(path, content).ConfigureAwait(false);
+                await File.WriteAllTextAsync(path, content, cts.Token).ConfigureAwait(false);
             }
             finally
             {

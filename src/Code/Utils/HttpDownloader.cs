@@ -269,6 +269,9 @@ namespace Launcher.Code.Utils
                                 m_RetryCount = m_RetryMaxCount;
                             return;
                         }
+                        //服务器未按Range返回部分内容时从头写入
+                        if (response.StatusCode != HttpStatusCode.PartialContent)
+                            m_ResumePosition = 0;
                         using (FileStream fileStream = new FileStream(m_TempPath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None, BUFFER_SIZE, FileOptions.Asynchronous))
                         {
                             fileStream.Seek(m_ResumePosition, SeekOrigin.Begin);
