@@ -51,7 +51,6 @@ namespace Launcher.Controls
                 return;
             }
 
-            DpiScale dpi = VisualTreeHelper.GetDpi(this);
             Size renderSize = new Size(
                 Math.Max(0, ActualWidth),
                 Math.Max(0, ActualHeight));
@@ -61,10 +60,10 @@ namespace Launcher.Controls
                 return;
             }
 
-            DrawNinePatch(drawingContext, renderSize, dpi);
+            DrawNinePatch(drawingContext, renderSize);
         }
 
-        private void DrawNinePatch(DrawingContext dc, Size renderSize, DpiScale dpi)
+        private void DrawNinePatch(DrawingContext dc, Size renderSize)
         {
             BitmapSource source = (BitmapSource)Source;
 
