@@ -125,9 +125,9 @@ namespace Launcher.Code.Utils
                         continue;
                     }
                 }
-                catch (OperationCanceledException cancelED)
+                catch (OperationCanceledException cancelException)
                 {
-                    m_DownloadResult = new DownloadResult(DownloadResultType.Canceled, ExceptionUtil.GetExceptionMessageWithStackTrace(cancelED));
+                    m_DownloadResult = new DownloadResult(DownloadResultType.Canceled, ExceptionUtil.GetExceptionMessageWithStackTrace(cancelException));
                 }
                 //否则跳出循环
                 break;
@@ -148,10 +148,10 @@ namespace Launcher.Code.Utils
                     File.Move(m_TempPath, m_SavePath);
                     m_DownloadResult = new DownloadResult(DownloadResultType.Completed);
                 }
-                catch (IOException _cgedException)
+                catch (IOException ioException)
                 {
                     File.Delete(m_TempPath);
-                    m_DownloadResult = new DownloadResult(DownloadResultType.Exception, ExceptionUtil.GetExceptionMessageWithStackTrace(_cgedException));
+                    m_DownloadResult = new DownloadResult(DownloadResultType.Exception, ExceptionUtil.GetExceptionMessageWithStackTrace(ioException));
                 }
             }
             else
@@ -240,9 +240,9 @@ namespace Launcher.Code.Utils
                 m_DownloadResult = new DownloadResult(DownloadResultType.Timeout, ExceptionUtil.GetExceptionMessageWithStackTrace(timeoutException));
                 return false;
             }
-            catch (Exception xception)
+            catch (Exception exception)
             {
-                m_DownloadResult = new DownloadResult(DownloadResultType.Exception, ExceptionUtil.GetExceptionMessageWithStackTrace(xception));
+                m_DownloadResult = new DownloadResult(DownloadResultType.Exception, ExceptionUtil.GetExceptionMessageWithStackTrace(exception));
                 return false;
             }
             return true;
@@ -291,9 +291,9 @@ namespace Launcher.Code.Utils
             {
                 m_DownloadResult = new DownloadResult(DownloadResultType.Timeout, ExceptionUtil.GetExceptionMessageWithStackTrace(timeoutException));
             }
-            catch (Exception xception)
+            catch (Exception exception)
             {
-                m_DownloadResult = new DownloadResult(DownloadResultType.Exception, ExceptionUtil.GetExceptionMessageWithStackTrace(xception));
+                m_DownloadResult = new DownloadResult(DownloadResultType.Exception, ExceptionUtil.GetExceptionMessageWithStackTrace(exception));
             }
         }
 

@@ -6,15 +6,15 @@ namespace Launcher.Code.Utils
     {
         public static string GetProgress_MB(long progress, long total)
         {
-            double p_ = (double)progress / 1048576;
-            p_ = Math.Ceiling(p_ * 1000);
-            p_ /= 1000;
+            double progressMB = (double)progress / 1048576;
+            progressMB = Math.Ceiling(progressMB * 1000);
+            progressMB /= 1000;
 
-            double t_ = (double)total / 1048576;
-            t_ = Math.Floor(t_ * 1000);
-            t_ /= 1000;
+            double totalMB = (double)total / 1048576;
+            totalMB = Math.Floor(totalMB * 1000);
+            totalMB /= 1000;
 
-            return $"{p_:0.000}M/{t_:0.000}M";
+            return $"{progressMB:0.000}M/{totalMB:0.000}M";
         }
     }
 }
