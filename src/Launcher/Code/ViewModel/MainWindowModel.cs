@@ -32,8 +32,8 @@ namespace Launcher.Code.ViewModel
             MainWindowModel.Ins = this;
 
             m_Window = window;
-            m_Window.NavgationAction = new Action<int>(this.OnNavgation);
-            m_Window.PauseAction = new Action(this.OnPause);
+            m_Window.NavgationAction = this.OnNavgation;
+            m_Window.PauseAction = this.OnPause;
 
             this.Games = GameData.Games;
             foreach (GameModel game in this.Games)
